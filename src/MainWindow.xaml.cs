@@ -76,9 +76,6 @@ namespace _tellaLio
                                 mediaPlayer.Source = source;
                                 mediaPlayer.SpeedRatio = 1.0;
                                 mediaPlayer.Loaded += mediaPlayer_Loaded;
-                                // XAML sets LoadedBehavior to Manual. It must become Play before
-                                // the explicit Play call.
-                                mediaPlayer.LoadedBehavior = MediaState.Play;
                                 mediaPlayer.Play();
                             }
                         }
