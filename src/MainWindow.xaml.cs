@@ -62,48 +62,57 @@ namespace _tellaLio
                 //确保在主线程更新UI
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    if (!string.IsNullOrEmpty(pic))
-                    {
-                        //视频
-                        if (pic.EndsWith(".mp4"))
-                        {
-                            pic = pic.Replace("https://", "http://");
-                            Uri source = new Uri(pic, UriKind.Absolute);
-                            if (mediaPlayer != null)
-                            {
-                                mediaPlayer.Visibility = Visibility.Visible;
-                                loadingImage.Visibility = Visibility.Collapsed;
-                                mediaPlayer.Source = source;
-                                mediaPlayer.SpeedRatio = 1.0;
-                                mediaPlayer.Loaded += mediaPlayer_Loaded;
-                                mediaPlayer.Play();
-                            }
-                        }
-                        else
-                        {
-                            loadingImage.Visibility = Visibility.Visible;
-                            mediaPlayer.Visibility = Visibility.Collapsed;
-                            //链接
-                            XamlAnimatedGif.AnimationBehavior.SetSourceUri(loadingImage, new Uri(pic, UriKind.Absolute));
-                        }
-                        // 初始化定时器
-                        _closeTimer = new DispatcherTimer
-                        {
-                            Interval = TimeSpan.FromSeconds(loadingMaxSecond)
-                        };
-                        _closeTimer.Tick += CloseTimer_Tick;
-
-                        // 开始计时
-                        _closeTimer.Start();
-
-                        // 开始淡入动画
-                        BeginFadeIn();
-                    }
+                    ShowLoadingResource(pic);
                 });
             }
             catch (Exception)
             {
                 
+            }
+        }
+
+        /// <summary>
+        /// Shows pic, an image address or an .mp4, then starts the close timer and the fade-in.
+        /// An empty pic shows nothing. Called on the UI thread.
+        /// </summary>
+        private void ShowLoadingResource(string pic)
+        {
+            if (!string.IsNullOrEmpty(pic))
+            {
+                //视频
+                if (pic.EndsWith(".mp4"))
+                {
+                    pic = pic.Replace("https://", "http://");
+                    Uri source = new Uri(pic, UriKind.Absolute);
+                    if (mediaPlayer != null)
+                    {
+                        mediaPlayer.Visibility = Visibility.Visible;
+                        loadingImage.Visibility = Visibility.Collapsed;
+                        mediaPlayer.Source = source;
+                        mediaPlayer.SpeedRatio = 1.0;
+                        mediaPlayer.Loaded += mediaPlayer_Loaded;
+                        mediaPlayer.Play();
+                    }
+                }
+                else
+                {
+                    loadingImage.Visibility = Visibility.Visible;
+                    mediaPlayer.Visibility = Visibility.Collapsed;
+                    //链接
+                    XamlAnimatedGif.AnimationBehavior.SetSourceUri(loadingImage, new Uri(pic, UriKind.Absolute));
+                }
+                // 初始化定时器
+                _closeTimer = new DispatcherTimer
+                {
+                    Interval = TimeSpan.FromSeconds(loadingMaxSecond)
+                };
+                _closeTimer.Tick += CloseTimer_Tick;
+
+                // 开始计时
+                _closeTimer.Start();
+
+                // 开始淡入动画
+                BeginFadeIn();
             }
         }
         private void loadingImage_Loaded(object sender, RoutedEventArgs e)
@@ -175,6 +184,7 @@ namespace _tellaLio
                             {
                                 case "update_load_page":
                                     {
+                                        ShowLoadingResource(data_str);
                                         break;
                                     }
                             }
