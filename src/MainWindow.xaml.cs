@@ -169,7 +169,7 @@ namespace _tellaLio
                 // lParam points to a COPYDATASTRUCT, and the payload text is read from its lpData.
                 Win32API.COPYDATASTRUCT cpdata = (Win32API.COPYDATASTRUCT)Marshal.PtrToStructure(lParam, typeof(Win32API.COPYDATASTRUCT));
                 string stringRecv = cpdata.lpData;
-                if (!stringRecv.Equals(""))
+                if (!string.IsNullOrEmpty(stringRecv))
                 {
                     try
                     {
