@@ -156,8 +156,7 @@ namespace _tellaLio
             // this method.
             var src = PresentationSource.FromVisual(this) as HwndSource;
             if (src != null) {
-                var tmpHandle = src.Handle;
-                curHandle = tmpHandle;
+                curHandle = src.Handle;
                 src.AddHook(WndProc);
             }
         }
